@@ -1,0 +1,10 @@
+using Microsoft.Win32;
+
+namespace CalmeLinPop;
+
+/// <summary>
+/// Represents the parameters required to launch a browser process.
+/// </summary>
+/// <param Name="BrowserType">The type of browser to launch.</param>
+/// <param Name="Url">The Uri to visit in the browser window.</param>
+public record BrowserParameters(string BrowserType, string Url);
