@@ -61,11 +61,11 @@ namespace CalmeLinPop
                 // Remove protocol prefix if present
                 if (input.StartsWith("calmelinpop://", StringComparison.OrdinalIgnoreCase))
                 {
-                    input = input.Substring(15); // Length of "calmelinpop://"
+                    input = input.Substring(14); // Length of "calmelinpop://"
                 }
                 else if (input.StartsWith("calmelinpop:", StringComparison.OrdinalIgnoreCase))
                 {
-                    input = input.Substring(13); // Length of "calmelinpop:"
+                    input = input.Substring(12); // Length of "calmelinpop:"
                 }
 
                 // URL decode the input
@@ -380,9 +380,10 @@ namespace CalmeLinPop
                 int firstComma = parameters.IndexOf(',');
                 if (firstComma == -1)
                 {
-                    // No data provided (e.g., just "ping")
-                    messageType = parameters.Trim();
-                    data = new Dictionary<string, object>();
+                    // No data provided (e.g., just "ping"), or a link's query: messageType?queryparams
+                    int queryStart = parameters.IndexOf('?');
+                    messageType = (queryStart == -1 ? parameters : parameters.Substring(0, queryStart)).Trim();
+                    data = ParseQueryString(queryStart == -1 ? "" : parameters.Substring(queryStart));
                 }
                 else
                 {
