@@ -12,6 +12,7 @@ namespace FenvaTec
         {
             // One client at a time: CalmeLinPop writes one message, then waits for "OK" without
             // closing its end, so the message is read whole but not to the end of the stream.
+            var buffer = new byte[64 * 1024];
             while (_running)
             {
                 try
@@ -24,7 +25,6 @@ namespace FenvaTec
 
                     await server.WaitForConnectionAsync();
 
-                    var buffer = new byte[64 * 1024];
                     using var received = new MemoryStream();
                     int read;
                     do
