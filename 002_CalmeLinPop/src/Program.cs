@@ -193,6 +193,13 @@ namespace CalmeLinPop
                     return 1;
                 }
 
+                // A link names the launcher, so only ShellLauncher itself may be started, no other program
+                if (!Path.GetFileName(parameters.ShellLauncherPath).Equals("ShellLauncher.exe", StringComparison.OrdinalIgnoreCase))
+                {
+                    LogMessage($"ERROR: {parameters.ShellLauncherPath} is not ShellLauncher.exe");
+                    return 1;
+                }
+
                 var processStartInfo = new System.Diagnostics.ProcessStartInfo
                 {
                     FileName = parameters.ShellLauncherPath,
@@ -336,7 +343,7 @@ namespace CalmeLinPop
                                         string? commandLine = browserKey2.GetValue(null) as string;
                                         if (!string.IsNullOrEmpty(commandLine))
                                         {
-                                            string exePath = commandLine.Trim('"').Split(' ')[0].Trim('"');
+                                            string exePath = commandLine.StartsWith('"') ? commandLine.Split('"')[1] : commandLine.Split(' ')[0];
                                             if (File.Exists(exePath))
                                             {
                                                 return exePath;
@@ -482,7 +489,7 @@ namespace CalmeLinPop
                 // Create message in the format expected by CalmeLin Web Extension
                 var messageBuilder = new StringBuilder();
                 messageBuilder.Append("{");
-                messageBuilder.Append($"\"type\":\"{messageType}\",");
+                messageBuilder.Append($"\"type\":\"{messageType.Replace("\\", "\\\\").Replace("\"", "\\\"")}\",");
                 messageBuilder.Append($"\"timestamp\":{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()},");
                 messageBuilder.Append("\"data\":{");
                 
@@ -490,9 +497,10 @@ namespace CalmeLinPop
                 foreach (var kvp in data)
                 {
                     var value = kvp.Value?.ToString() ?? "null";
-                    // Escape quotes and backslashes in values
+                    // Escape quotes and backslashes in keys and values
+                    var key = kvp.Key.Replace("\\", "\\\\").Replace("\"", "\\\"");
                     value = value.Replace("\\", "\\\\").Replace("\"", "\\\"");
-                    dataItems.Add($"\"{kvp.Key}\":\"{value}\"");
+                    dataItems.Add($"\"{key}\":\"{value}\"");
                 }
                 
                 messageBuilder.Append(string.Join(",", dataItems));
@@ -533,11 +541,13 @@ namespace CalmeLinPop
                 // Send to specific browser only
                 if (targetLower == "chrome")
                 {
-                    TrySendToAllPipes("CalmeLinExtensionPipe_chrome", messageBytes, logErrors: true);
+                    if (!TrySendToAllPipes("CalmeLinExtensionPipe_chrome", messageBytes, logErrors: true))
+                        throw new IOException("No Chrome extension is available to receive the message");
                 }
                 else if (targetLower == "edge")
                 {
-                    TrySendToAllPipes("CalmeLinExtensionPipe_msedge", messageBytes, logErrors: true);
+                    if (!TrySendToAllPipes("CalmeLinExtensionPipe_msedge", messageBytes, logErrors: true))
+                        throw new IOException("No Edge extension is available to receive the message");
                 }
                 else
                 {
@@ -640,9 +650,10 @@ namespace CalmeLinPop
                     }, cts.Token));
                 }
                 
-                // Wait for first successful connection
-                while (tasks.Any(t => !t.IsCompleted))
+                // Wait for first successful connection; a pass after the last task has finished looks at it too
+                for (bool pending = true; pending; )
                 {
+                    pending = tasks.Any(t => !t.IsCompleted);
                     Task.WaitAny(tasks.ToArray());
                     
                     var successfulTask = tasks.FirstOrDefault(t => 
@@ -655,11 +666,10 @@ namespace CalmeLinPop
                         
                         var (success, pipeName, stream) = successfulTask.Result;
                         
-                        // Dispose other completed streams
-                        foreach (var task in tasks.Where(t => 
-                            t.IsCompleted && t.Status == TaskStatus.RanToCompletion && !t.Result.success))
+                        // Dispose the other streams, also those of connections that finish after this one
+                        foreach (var task in tasks.Where(t => t != successfulTask))
                         {
-                            task.Result.stream?.Dispose();
+                            task.ContinueWith(t => t.Result.stream?.Dispose(), TaskContinuationOptions.OnlyOnRanToCompletion);
                         }
                         
                         if (stream != null)
@@ -1037,6 +1047,13 @@ namespace CalmeLinPop
                         i++;
                     }
                     inKeyPosition = false;
+
+                    // Add the colon
+                    if (i < malformedJson.Length && malformedJson[i] == ':')
+                    {
+                        result.Append(':');
+                        i++;
+                    }
                 }
                 else if (inKeyPosition)
                 {

@@ -33,7 +33,7 @@ public class CalmeLinPopTests
         var output = Path.Combine(Directory.CreateTempSubdirectory("shelllauncher").FullName, "arguments.txt");
         Environment.SetEnvironmentVariable("SHELLLAUNCHER_OUTPUT", output);
 
-        var (exitCode, _) = Run($"dna,{StandIn("ShellLauncher")},/UEI=Y /CMD=\"CORE|LAUNCH|22000|Relationship Module|PERS|1,2\"");
+        var (exitCode, _) = Run($"dna,{StandIn("ShellLauncher.exe")},/UEI=Y /CMD=\"CORE|LAUNCH|22000|Relationship Module|PERS|1,2\"");
 
         Assert.Equal(0, exitCode);
         SpinWait.SpinUntil(() => File.Exists(output) && File.ReadAllLines(output).Length == 2, 10_000);
@@ -51,6 +51,7 @@ public class CalmeLinPopTests
 
     [Theory]
     [InlineData("dna,/no/such/ShellLauncher,/UEI=Y", "ShellLauncher not found")]
+    [InlineData("dna,/usr/bin/true,/UEI=Y", "/usr/bin/true is not ShellLauncher.exe")]
     [InlineData("dna", "Invalid parameter format")]
     [InlineData("browser,opera,https://example.com", "Invalid browserType 'opera'")]
     [InlineData("launch,12345", "Unsupported application 'launch'")]

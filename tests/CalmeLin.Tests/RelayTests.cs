@@ -39,10 +39,12 @@ public class RelayTests
         Assert.Equal("{\"acct\":\"9\",\"x\":\"1\"}", lookup.GetProperty("data").GetRawText());
     }
 
-    [Fact]
-    public void AMessageForNoBrowserFailsWhenNoHostRuns()
+    [Theory]
+    [InlineData("webextension,ping")]
+    [InlineData("webextension,ping,chrome")]
+    public void AMessageFailsWhenNoHostRuns(string argument)
     {
-        Assert.Equal(1, CalmeLinPop("webextension,ping"));
+        Assert.Equal(1, CalmeLinPop(argument));
     }
 
     [Fact]

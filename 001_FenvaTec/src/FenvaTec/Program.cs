@@ -513,8 +513,9 @@ namespace FenvaTec
             // Trim whitespace and quotes again after removing quotes
             sanitized = sanitized.Trim().Trim('"');  // Handle edge case: ' path' -> 'path'
             
-            // Remove trailing backslashes/slashes before normalizing
+            // Remove trailing backslashes/slashes before normalizing, but keep a drive root's own (C:\)
             sanitized = sanitized.TrimEnd('\\', '/');
+            if (sanitized.Length == 2 && sanitized[1] == ':') sanitized += '\\';
             
             try
             {
