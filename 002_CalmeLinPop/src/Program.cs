@@ -486,10 +486,13 @@ namespace CalmeLinPop
                 }
                 LogMessage(targetInfo);
                 
+                // Escape quotes and backslashes in the type, keys and values
+                static string Escape(string text) => text.Replace("\\", "\\\\").Replace("\"", "\\\"");
+
                 // Create message in the format expected by CalmeLin Web Extension
                 var messageBuilder = new StringBuilder();
                 messageBuilder.Append("{");
-                messageBuilder.Append($"\"type\":\"{messageType.Replace("\\", "\\\\").Replace("\"", "\\\"")}\",");
+                messageBuilder.Append($"\"type\":\"{Escape(messageType)}\",");
                 messageBuilder.Append($"\"timestamp\":{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()},");
                 messageBuilder.Append("\"data\":{");
                 
@@ -497,10 +500,7 @@ namespace CalmeLinPop
                 foreach (var kvp in data)
                 {
                     var value = kvp.Value?.ToString() ?? "null";
-                    // Escape quotes and backslashes in keys and values
-                    var key = kvp.Key.Replace("\\", "\\\\").Replace("\"", "\\\"");
-                    value = value.Replace("\\", "\\\\").Replace("\"", "\\\"");
-                    dataItems.Add($"\"{key}\":\"{value}\"");
+                    dataItems.Add($"\"{Escape(kvp.Key)}\":\"{Escape(value)}\"");
                 }
                 
                 messageBuilder.Append(string.Join(",", dataItems));
