@@ -5,6 +5,6 @@ namespace CalmeLinPop;
 /// <summary>
 /// Represents the parameters required to launch a browser process.
 /// </summary>
-/// <param Name="BrowserType">The type of browser to launch.</param>
-/// <param Name="Url">The Uri to visit in the browser window.</param>
+/// <param name="BrowserType">The type of browser to launch.</param>
+/// <param name="Url">The Uri to visit in the browser window.</param>
 public record BrowserParameters(string BrowserType, string Url);

@@ -155,7 +155,7 @@ namespace CalmeLinPop
 
         private static DnaParameters ParseDnaParameters(string allParams)
         {
-            // Find the FIRST comma to split app name from remaining params
+            // Find the FIRST comma to split shellLauncherPath from arguments
             int firstComma = allParams.IndexOf(',');
             if (firstComma == -1)
             {
@@ -336,11 +336,11 @@ namespace CalmeLinPop
                         {
                             if (subkeyName.IndexOf(browserKey.Split('\\')[0], StringComparison.OrdinalIgnoreCase) >= 0)
                             {
-                                using (var browserKey2 = key.OpenSubKey($@"{subkeyName}\shell\open\command"))
+                                using (var commandKey = key.OpenSubKey($@"{subkeyName}\shell\open\command"))
                                 {
-                                    if (browserKey2 != null)
+                                    if (commandKey != null)
                                     {
-                                        string? commandLine = browserKey2.GetValue(null) as string;
+                                        string? commandLine = commandKey.GetValue(null) as string;
                                         if (!string.IsNullOrEmpty(commandLine))
                                         {
                                             string exePath = commandLine.StartsWith('"') ? commandLine.Split('"')[1] : commandLine.Split(' ')[0];

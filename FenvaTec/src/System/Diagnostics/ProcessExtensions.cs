@@ -22,7 +22,7 @@ namespace System.Diagnostics
                         // The snapshot lists every process, so the loop stops at the first entry
                         // whose ID matches; the parent ID is only valid if that process still
                         // runs.
-                        if ((long)pe.th32ProcessID == process.Id)
+                        if (pe.th32ProcessID == process.Id)
                         {
                             ppId = (int)pe.th32ParentProcessID;
                             break;
